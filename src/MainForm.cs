@@ -162,7 +162,7 @@ namespace ObroVik.IE.Bootstrapper
 
                     language = Convert.ToInt32(myResources.GetString("Language"));
                     tempDirectory = Environment.GetFolderPath(Environment.SpecialFolder.InternetCache);
-                    tempDirectory = Path.Combine(tempDirectory, projectName);
+                    tempDirectory = Path.GetFullPath(Path.Combine(tempDirectory, projectName));
                     if (Directory.Exists(tempDirectory))
                     {
                         try
