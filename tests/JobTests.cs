@@ -75,7 +75,8 @@ namespace ObroVik.IE.Bootstrapper.Tests
         {
             using (Site site = new Site())
             {
-                site.ChunkDelay = 1000;
+                site.Files["1033/1.0.0/SampleAddon.msi"] = new byte[4000000];
+                site.ChunkDelay = 20;
                 using (Process first = site.Start())
                 {
                     Assert.True(site.WaitFor("GET 1033/1.0.0/SampleAddon.msi"));
