@@ -14,7 +14,6 @@ namespace ObroVik.IE.Bootstrapper
         {
             public string Path;
             public string Name;
-            public Int64 Size = 0;
 
             public FileInfo(string path)
             {
@@ -163,8 +162,7 @@ namespace ObroVik.IE.Bootstrapper
                         request.Method = "HEAD";
                         using (WebResponse response = request.GetResponse())
                         {
-                            files[i].Size = Math.Max(0, response.ContentLength);
-                            totalSize += files[i].Size;
+                            totalSize += Math.Max(0, response.ContentLength);
                         }
                     }
                 }
