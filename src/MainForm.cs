@@ -113,8 +113,7 @@ namespace ObroVik.IE.Bootstrapper
                 else
                 {
                     string atomName = Path.GetFileName(Application.ExecutablePath);
-                    atomId = GlobalFindAtom(atomName);
-                    if (atomId != 0)
+                    if (GlobalFindAtom(atomName) != 0)
                     {
                         Application.Exit();
                         return;
@@ -136,11 +135,11 @@ namespace ObroVik.IE.Bootstrapper
                             bmp = (Bitmap)Bitmap.FromStream(ms);
                             hicon = bmp.GetHicon();
                             icon = Icon.FromHandle(hicon);
-                            this.Icon = icon;
+                            this.Icon = (Icon)icon.Clone();
                         }
                         finally
                         {
-                            if (icon != null) DestroyIcon(icon.Handle);
+                            if (icon != null) icon.Dispose();
                             if (hicon != IntPtr.Zero) DestroyIcon(hicon);
                             if (bmp != null) bmp.Dispose();
                             if (ms != null)
@@ -380,8 +379,8 @@ namespace ObroVik.IE.Bootstrapper
                             }
                             else
                             {
-                                string installPath = Path.GetDirectoryName(GetInstallLocation(componentId));
-                                if (!string.IsNullOrEmpty(installPath)) RegisterInstallation(installPath);
+                                string installPath = GetInstallLocation(componentId);
+                                if (!string.IsNullOrEmpty(installPath)) RegisterInstallation(Path.GetDirectoryName(installPath));
                             }
                         }
                         finally
