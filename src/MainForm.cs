@@ -122,8 +122,8 @@ namespace ObroVik.IE.Bootstrapper
                     
                     if (!IsVistaOrLater() && !IsAdmin() && !CompareADXStrings(privileges, "user")) throw new System.ComponentModel.Win32Exception((int)TInstError.ERROR_INSTALL_PACKAGE_REJECTED);
                     
-                    object macIcon = myResources.GetObject("AppIcon");
-                    if(macIcon is byte[])
+                    object appIcon = myResources.GetObject("AppIcon");
+                    if(appIcon is byte[])
                     {
                         Icon icon = null;
                         Bitmap bmp = null;
@@ -131,7 +131,7 @@ namespace ObroVik.IE.Bootstrapper
                         IntPtr hicon = IntPtr.Zero;
                         try
                         {
-                            ms = new MemoryStream((byte[])macIcon);
+                            ms = new MemoryStream((byte[])appIcon);
                             bmp = (Bitmap)Bitmap.FromStream(ms);
                             hicon = bmp.GetHicon();
                             icon = Icon.FromHandle(hicon);
@@ -179,7 +179,7 @@ namespace ObroVik.IE.Bootstrapper
                     downloader.DeleteCompletedFilesAfterCancel = false;
 
                     downloader.StateChanged += new EventHandler(downloader_StateChanged);
-                    downloader.CalculatingFileSize += new FileDownloader.CalculatingFileSizeEventHandler(downloader_CalculationFileSize);
+                    downloader.CalculatingFileSize += new FileDownloader.CalculatingFileSizeEventHandler(downloader_CalculatingFileSize);
                     downloader.ProgressChanged += new EventHandler(downloader_ProgressChanged);
                     downloader.FileDownloadAttempting += new EventHandler(downloader_FileDownloadAttempting);
                     downloader.FileDownloadStarted += new EventHandler(downloader_FileDownloadStarted);
@@ -425,7 +425,7 @@ namespace ObroVik.IE.Bootstrapper
             this.cancelBtn.Enabled = this.downloader.CanStop || (!this.downloader.IsBusy);
         }
 
-        private void downloader_CalculationFileSize(object sender, Int32 fileNr)
+        private void downloader_CalculatingFileSize(object sender, Int32 fileNr)
         {
         }
 
@@ -480,7 +480,7 @@ namespace ObroVik.IE.Bootstrapper
             XmlTextReader reader = null;
             XmlReader subReader;
             XmlReader subReader1;
-            string str;
+            string versionName;
             string value;
             string fileName;
             string filesUrl;
@@ -508,8 +508,8 @@ namespace ObroVik.IE.Bootstrapper
                                 {
                                     do
                                     {
-                                        str = reader.GetAttribute("name");
-                                        if (CompareADXStrings(str, this.version))
+                                        versionName = reader.GetAttribute("name");
+                                        if (CompareADXStrings(versionName, this.version))
                                         {
                                             subReader = null;
                                             try
@@ -583,7 +583,7 @@ namespace ObroVik.IE.Bootstrapper
                                                     pi = new ProductInfo();
                                                     pi.code = this.productCode;
                                                     pi.language = lang;
-                                                    pi.version = str;
+                                                    pi.version = versionName;
                                                     pi.showInstallUI = this.showInstallUI;
                                                     pi.showUninstallUI = this.showUninstallUI;
                                                     this.m_products.Add(pi);
@@ -602,7 +602,7 @@ namespace ObroVik.IE.Bootstrapper
                                                     try
                                                     {
                                                         subReader1 = reader.ReadSubtree();
-                                                        this.m_products.Add(ReadVersionData(subReader1, value, str, lang));
+                                                        this.m_products.Add(ReadVersionData(subReader1, value, versionName, lang));
                                                     }
                                                     finally
                                                     {
@@ -621,16 +621,16 @@ namespace ObroVik.IE.Bootstrapper
                                     do
                                     {
                                         subReader1 = null;
-                                        str = reader.GetAttribute("name");
+                                        versionName = reader.GetAttribute("name");
                                         value = reader.GetAttribute("productCode");
-                                        if (!string.IsNullOrEmpty(value) && !string.IsNullOrEmpty(str))
+                                        if (!string.IsNullOrEmpty(value) && !string.IsNullOrEmpty(versionName))
                                         {
                                             if (this.m_products.Exists(p => CompareADXStrings(value, p.code) && p.language == lang) == false)
                                             {
                                                 try
                                                 {
                                                     subReader1 = reader.ReadSubtree();
-                                                    this.m_products.Add(ReadVersionData(subReader1, value, str, lang));
+                                                    this.m_products.Add(ReadVersionData(subReader1, value, versionName, lang));
                                                 }
                                                 finally
                                                 {
