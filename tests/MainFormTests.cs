@@ -8,7 +8,7 @@ using Xunit;
 
 namespace ObroVik.IE.Bootstrapper.Tests
 {
-    public class JobTests
+    public class MainFormTests
     {
         private const string OtherCode = "{0C3E5A71-2B4D-4C6E-8F90-A1B2C3D4E5F6}";
 
