@@ -50,16 +50,22 @@ namespace ObroVik.IE.Bootstrapper.Tests
             }
         }
 
+        private static Process StartDownloadingSlowly(Site site)
+        {
+            site.Files["1033/1.0.0/SampleAddon.msi"] = new byte[4000000];
+            site.ChunkDelay = 20;
+            Process p = site.Start();
+            Assert.True(site.WaitFor("GET 1033/1.0.0/SampleAddon.msi"));
+            return p;
+        }
+
         [Fact]
         public void ClosingDuringTheDownloadCancelsIt()
         {
             using (Site site = new Site())
             {
-                site.Files["1033/1.0.0/SampleAddon.msi"] = new byte[4000000];
-                site.ChunkDelay = 20;
-                using (Process p = site.Start())
+                using (Process p = StartDownloadingSlowly(site))
                 {
-                    Assert.True(site.WaitFor("GET 1033/1.0.0/SampleAddon.msi"));
                     string window = Site.Shell("xdotool search --onlyvisible --name '^Sample Addon Setup$' | head -n 1");
                     Site.Shell("/usr/bin/python3 -c 'import sys; from Xlib import display, X, protocol; d = display.Display(); w = d.create_resource_object(\"window\", int(sys.argv[1])); "
                         + "w.send_event(protocol.event.ClientMessage(window=w, client_type=d.intern_atom(\"WM_PROTOCOLS\"), data=(32, [d.intern_atom(\"WM_DELETE_WINDOW\"), X.CurrentTime, 0, 0, 0]))); d.flush()' " + window);
@@ -75,11 +81,8 @@ namespace ObroVik.IE.Bootstrapper.Tests
         {
             using (Site site = new Site())
             {
-                site.Files["1033/1.0.0/SampleAddon.msi"] = new byte[4000000];
-                site.ChunkDelay = 20;
-                using (Process first = site.Start())
+                using (Process first = StartDownloadingSlowly(site))
                 {
-                    Assert.True(site.WaitFor("GET 1033/1.0.0/SampleAddon.msi"));
                     int requests = site.Requests.Count;
                     using (Process second = site.Start()) Assert.True(second.WaitForExit(10000));
                     Assert.Equal(requests, site.Requests.Count);
